@@ -1,0 +1,8 @@
+namespace ODX.Core
+{
+    public enum PagerFilterType
+    {
+        Filter,
+        Select
+    }
+}

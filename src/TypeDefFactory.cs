@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+
+namespace ODX.Core
+{
+	internal class TypeDefFactory : IEntityFactory
+	{
+		private string typeDef;
+
+		public TypeDefFactory(string typeDef)
+		{
+			this.typeDef = typeDef;
+		}
+
+		public Type DefineType(DataRow row)
+		{
+			Session session = Session.GetSession(row);
+
+			DataRow typeDefRow = FindTypeDefRow(row);
+			// Returns the first registered type for this key that is the table's root type or
+			// derives from it; if none matches, or the key differs, the result is null.
+			if (typeDefRow["TypeDef"].ToString() == typeDef)
+			{
+				Type[] types = session.Pm.GetTypesForTypeDef(typeDef);
+
+				Type baseType = session.Pm.GetRootTypeForTable(row.Table.TableName);
+				foreach (Type tmpType in types)
+				{
+					if (tmpType == baseType || tmpType.IsSubclassOf(baseType))
+					{
+						return tmpType;
+					}
+				}
+			}
+			return null;
+		}
+
+		private static DataRow FindTypeDefRow(DataRow row)
+		{
+			Session session = Session.GetSession(row);
+
+			// Follows the relations that link a table's ID to its parent table's ID, moving up
+			// until it reaches a table with a TypeDef column or no further parent is found.
+			while (!row.Table.Columns.Contains("TypeDef"))
+			{
+				bool found = false;
+				foreach (DataRelation relation in row.Table.DataSet.Relations)
+				{
+					if (String.Compare(relation.ChildColumns[0].Table.TableName, row.Table.TableName, true) == 0 &&
+						String.Compare(relation.ChildColumns[0].ColumnName, "ID", true) == 0)
+					{
+						row = session.FindRecord(relation.ParentColumns[0].Table.TableName, row["ID"].ToString());
+						found = true;
+						break;
+					}
+				}
+
+				if (!found) { break; }
+			}
+
+			if (row.Table.Columns.Contains("TypeDef"))
+			{
+				return row;
+			}
+			else
+			{
+				return null;
+			}
+		}
+	}
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+namespace ODX.Core
+{
+    /// <summary>
+    /// Cache of loaded entities keyed by ID that does not keep them alive; entries whose target was
+    /// collected are pruned lazily on read.
+    /// </summary>
+    internal class WeakEntityStorage
+    {    
+        Dictionary<string,WeakReference> ents = new Dictionary<string, WeakReference>();
+
+        internal Entity this[string ID]
+        {
+            get
+            {
+                if (!ents.TryGetValue(ID,out WeakReference weakRef))
+                    return null;
+                if (weakRef == null)
+                    return null;
+                // A collected target yields null and its stale entry is dropped so the dictionary
+                // does not grow with dead references.
+                if (weakRef.Target != null)
+                    return weakRef.Target as Entity;
+                ents.Remove(ID);
+                return null;
+            }
+            set
+            {
+                // Null assignments are ignored, so a null can never be stored under an ID.
+                if (value == null)
+                    return;
+                ents[value.ID] = new WeakReference(value,false);
+            }
+        }
+        /// <summary>
+        /// Live entities only; dead keys are collected first and removed after the loop because the
+        /// dictionary cannot change while being enumerated.
+        /// </summary>
+        internal Entity[] All
+        {
+            get
+            {
+                List<Entity> lst = new List<Entity>();
+                List<string> nullList = new List<string>();
+                foreach (KeyValuePair<string,WeakReference> kvp in ents)
+                {
+                    if (kvp.Value.Target != null)
+                        lst.Add(kvp.Value.Target as Entity);
+                    else
+                        nullList.Add(kvp.Key);
+                }
+                foreach (string  s in nullList)
+                {
+                    ents.Remove(s);
+                }
+                return lst.ToArray();
+            }
+        }
+
+
+    }
+}
