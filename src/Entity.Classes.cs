@@ -47,7 +47,7 @@ namespace ODX.Core
 
 			AssemblyName name = new AssemblyName();
 			name.Name = "ODXProxy_" + gstr;
-			AssemblyBuilder assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run);
+			AssemblyBuilder assembly = AssemblyBuilder.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run);
 
 
 			ModuleBuilder module = assembly.DefineDynamicModule("ProxyMdl" + gstr);

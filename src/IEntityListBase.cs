@@ -1,0 +1,10 @@
+namespace ODX.Core
+{
+    /// <summary>
+    /// Marks the list interfaces, so list properties are recognised when mapping and building
+    /// proxies.
+    /// </summary>
+    public interface IEntityListBase
+    {
+    }
+}
