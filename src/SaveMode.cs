@@ -1,7 +1,8 @@
 namespace ODX.Core
 {
     /// <summary>
-    /// Complete sends every row. The other modes send only changed rows and differ in how the
+    /// Complete and CompleteStatic send every row; CompleteStatic is saved through the data
+    /// adapter and command builder. The other modes send only changed rows and differ in how the
     /// provider handles concurrency.
     /// </summary>
     public enum SaveMode
@@ -9,6 +10,7 @@ namespace ODX.Core
         ConcurrentFast,
         Concurent,
         Overwrite,
-        Complete
+        Complete,
+        CompleteStatic
     }
 }

@@ -178,7 +178,7 @@ namespace ODX.Core
         }
 
         /// <summary>
-        /// Complete sends a full copy, and the other modes send only the changed rows. Once the
+        /// Complete and CompleteStatic send a full copy, and the other modes send only the changed rows. Once the
         /// call returns, every change is accepted and the undo points are dropped, because they
         /// describe state that is no longer pending.
         /// </summary>
@@ -188,6 +188,7 @@ namespace ODX.Core
             switch (saveMode)
             {
                 case SaveMode.Complete:
+                case SaveMode.CompleteStatic:
                     save = this.schema.Copy();
                     break;
                 case SaveMode.ConcurrentFast:
