@@ -6,7 +6,7 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
-if ! pg_lsclusters -h | grep -q .; then
+if [ -z "$(pg_lsclusters -h)" ]; then
     pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main
 fi
 read -r version cluster _ < <(pg_lsclusters -h | head -1)
