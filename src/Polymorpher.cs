@@ -47,7 +47,7 @@ namespace ODX.Core
         /// <summary>
         /// A null factory or an undetermined type defers to the child types; a subtype with its own
         /// table is reloaded from that table by ID, because its discriminator columns live there,
-        /// not in the base row.
+        /// not in the base row, and is the answer itself when none of its children decides further.
         /// </summary>
         private Type FindType(Type rootType, DataRow row)
         {
@@ -61,7 +61,7 @@ namespace ODX.Core
             {
                 string id = row["ID"].ToString();
                 DataRow realRow = Session.GetSession(row).FindRecord(GetTypeTable(t), id);
-                return CheckChildren(t, realRow);
+                return CheckChildren(t, realRow) ?? t;
             }
             return t;
         }
