@@ -186,6 +186,35 @@ namespace ODX.Core.Tests
 #pragma warning restore CS0618
 
         [Fact]
+        public void J7_PolymorphicLoading()
+        {
+            Session s = Db.Open();
+            Circle c = s.Create<Circle>();
+            c.Name = "c";
+            c.Radius = 1;
+            Square q = s.Create<Square>();
+            q.Name = "q";
+            q.Side = 2;
+            s.Save();
+
+            Shape[] shapes = Db.Open().Select<Shape>(null, "Name", 0);
+            Assert.Equal(1.0, Assert.IsAssignableFrom<Circle>(shapes[0]).Radius);
+            Assert.Equal(2.0, Assert.IsAssignableFrom<Square>(shapes[1]).Side);
+        }
+
+        [Fact]
+        public void J7_CustomFactoryDecidesTheType()
+        {
+            Session s = Db.Open();
+            Truck t = s.Create<Truck>();
+            t.Kind = "truck";
+            t.Load = 7;
+            s.Save();
+
+            Assert.Equal(7, Assert.IsAssignableFrom<Truck>(Db.Open().SelectOne<Vehicle>()).Load);
+        }
+
+        [Fact]
         public void J8_Save()
         {
             // Book comes before Author in the data set; the store's foreign key needs Author first.

@@ -79,6 +79,28 @@ namespace ODX.Core.Tests
         public abstract double Side { get; set; }
     }
 
+    /// <summary>A caller's factory: a row of kind "truck" is a Truck.</summary>
+    public class VehicleFactory : IEntityFactory
+    {
+        public Type DefineType(DataRow row)
+        {
+            return row["Kind"].ToString() == "truck" ? typeof(Truck) : null;
+        }
+    }
+
+    [TypeDef(typeof(VehicleFactory))]
+    [Table("Vehicle")]
+    public abstract class Vehicle : Entity
+    {
+        public abstract string Kind { get; set; }
+    }
+
+    [Table("Truck")]
+    public abstract class Truck : Vehicle
+    {
+        public abstract int Load { get; set; }
+    }
+
     /// <summary>A self-association without explicit link columns: mapping it throws.</summary>
     [Table("Person")]
     public abstract class Person : Entity
@@ -92,12 +114,12 @@ namespace ODX.Core.Tests
         internal static readonly string ConnectionString = Environment.GetEnvironmentVariable("ODX_CONNECTION")
             ?? "Host=localhost;Username=postgres;Password=postgres;Database=odx";
 
-        internal static readonly Type[] Model = { typeof(Book), typeof(Author), typeof(Tag), typeof(Sample), typeof(Shape), typeof(Circle), typeof(Square) };
+        internal static readonly Type[] Model = { typeof(Book), typeof(Author), typeof(Tag), typeof(Sample), typeof(Shape), typeof(Circle), typeof(Square), typeof(Vehicle), typeof(Truck) };
 
         /// <summary>Drops and creates the model's tables, empty.</summary>
         internal static void Reset()
         {
-            Execute(@"DROP TABLE IF EXISTS Book, Author, Tag, AuthorTag, Sample, Square, Shape;
+            Execute(@"DROP TABLE IF EXISTS Book, Author, Tag, AuthorTag, Sample, Square, Shape, Vehicle, Truck;
                 CREATE TABLE Author (ID text PRIMARY KEY, Name text, Email text UNIQUE);
                 CREATE TABLE Book (ID text PRIMARY KEY, Title text, AuthorID text REFERENCES Author(ID));
                 CREATE TABLE Tag (ID text PRIMARY KEY, Name text);
@@ -105,7 +127,9 @@ namespace ODX.Core.Tests
                 CREATE TABLE Sample (ID text PRIMARY KEY, Text text, Flag boolean, Number integer, Big bigint,
                     Ratio double precision, Price numeric, Stamp timestamp, Key text, Tone integer);
                 CREATE TABLE Shape (ID text PRIMARY KEY, TypeDef text, Name text, Radius double precision);
-                CREATE TABLE Square (ID text PRIMARY KEY, Side double precision);");
+                CREATE TABLE Square (ID text PRIMARY KEY, Side double precision);
+                CREATE TABLE Vehicle (ID text PRIMARY KEY, Kind text);
+                CREATE TABLE Truck (ID text PRIMARY KEY, Load integer);");
         }
 
         internal static void Execute(string sql)
