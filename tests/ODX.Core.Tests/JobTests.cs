@@ -361,11 +361,11 @@ namespace ODX.Core.Tests
             Assert.Equal("Same key", mine.Name);
             Assert.Equal(2, s2.Schema.Tables["Author"].Rows.Count);
 
-            Session s5 = Db.Open();
-            Reload(a).Session.SelectOne<Author>().Name = "Same ID";
-            s2.Combine(Reload(a).Session);
-            s5.Combine(s2);
-            Assert.Equal(2, s5.Schema.Tables["Author"].Rows.Count);
+            Author same = Reload(a);
+            same.Name = "Same ID";
+            s2.Combine(same.Session);
+            Assert.Equal("Same ID", mine.Name);
+            Assert.Equal(2, s2.Schema.Tables["Author"].Rows.Count);
         }
 
         [Fact]
