@@ -269,7 +269,7 @@ namespace ODX.Core
 			SetParent(Session.Schema.Relations[dataRelation], e);
 		}
 
-		protected void SetParent(DataRelation dataRelation, Entity e)
+		protected internal void SetParent(DataRelation dataRelation, Entity e)
 		{
 			DataRow row = GetRow(dataRelation.ChildTable.TableName);
 

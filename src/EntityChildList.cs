@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data;
 
@@ -36,7 +35,7 @@ namespace ODX.Core
 
 		public override void Add(T e)
 		{
-			e.GetRow(relation.ChildTable.TableName)[relation.ChildColumns[0]] = Parent.ID;
+			e.SetParent(relation, Parent);
 		}
 
 		public override bool Remove(T e)
@@ -45,7 +44,7 @@ namespace ODX.Core
 			{
 				return false;
 			}
-			e.GetRow(relation.ChildTable.TableName)[relation.ChildColumns[0]] = DBNull.Value;
+			e.SetParent(relation, null);
 			return true;
 		}
 	}
