@@ -231,6 +231,16 @@ namespace ODX.Core.Tests
             s.Save();
             Assert.Equal("Anna", Reload(a).Name);
             Assert.Empty(Db.Open().All<Book>());
+
+            // Overwrite: deleting a row that another session already removed.
+            Author c = NewAuthor(s, "Cid");
+            s.Save();
+            Author gone = Reload(c);
+            gone.Delete();
+            gone.Session.Save();
+            c.Delete();
+            s.Save(SaveMode.Overwrite);
+            Assert.Empty(Db.Open().All<Author>().Where(x => x.ID == c.ID));
         }
 
         [Theory]
