@@ -39,6 +39,12 @@ namespace ODX.Core
         /// </summary>
         private Hashtable loadedRelations = new Hashtable();
 
+        /// <summary>
+        /// IDs of the rows being deleted, kept from RowDeleting for RowDeleted, because a new row
+        /// comes out of its delete detached, with no version left to read.
+        /// </summary>
+        private Hashtable deletingIDs = new Hashtable();
+
         [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate")]
         public DataSet Schema
         {
@@ -112,6 +118,7 @@ namespace ODX.Core
         /// </summary>
         void dt_RowDeleting(object sender, DataRowChangeEventArgs e)
         {
+            this.deletingIDs[e.Row] = e.Row["ID"].ToString();
             Entity en = this.FindEntity(e.Row["ID"].ToString());
             if (en != null)
             {
@@ -121,8 +128,9 @@ namespace ODX.Core
 
         void dt_RowDeleted(object sender, DataRowChangeEventArgs e)
         {
-            // A deleted row only exposes its Original version, so the ID is read from there.
-            Entity en = this.FindEntity(e.Row["ID", DataRowVersion.Original].ToString());
+            string id = (string)this.deletingIDs[e.Row];
+            this.deletingIDs.Remove(e.Row);
+            Entity en = this.FindEntity(id);
             if (en != null)
             {
                 en.OnDeleted(e);

@@ -425,6 +425,11 @@ namespace ODX.Core.Tests
             a.Delete();
             Assert.Equal(new[] { "Changing Name", "Changed Name", "Deleting", "Deleted" }, a.Events);
             Assert.Empty(b.Events);
+
+            Author c = NewAuthor(s, "Cid");
+            c.Events.Clear();
+            c.Delete();
+            Assert.Equal(new[] { "Deleting", "Deleted" }, c.Events);
         }
 
         [Fact]
