@@ -18,8 +18,9 @@ namespace ODX.Core
 
 			DataRow typeDefRow = FindTypeDefRow(row);
 			// Returns the first registered type for this key that is the table's root type or
-			// derives from it; if none matches, or the key differs, the result is null.
-			if (typeDefRow["TypeDef"].ToString() == typeDef)
+			// derives from it; if none matches, the key differs or no TypeDef column is found, the
+			// result is null.
+			if (typeDefRow != null && typeDefRow["TypeDef"].ToString() == typeDef)
 			{
 				Type[] types = session.Pm.GetTypesForTypeDef(typeDef);
 

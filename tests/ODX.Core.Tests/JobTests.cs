@@ -200,6 +200,11 @@ namespace ODX.Core.Tests
             Shape[] shapes = Db.Open().Select<Shape>(null, "Name", 0);
             Assert.Equal(1.0, Assert.IsAssignableFrom<Circle>(shapes[0]).Radius);
             Assert.Equal(2.0, Assert.IsAssignableFrom<Square>(shapes[1]).Side);
+
+            // Pet has no TypeDef column, so Dog's key decides nothing and the row loads as a Pet.
+            s.Create<Dog>().Name = "d";
+            s.Save();
+            Assert.Equal("d", Db.Open().SelectOne<Pet>().Name);
         }
 
         [Fact]

@@ -79,6 +79,18 @@ namespace ODX.Core.Tests
         public abstract double Side { get; set; }
     }
 
+    /// <summary>A TypeDef key in a table without a TypeDef column decides nothing.</summary>
+    [Table("Pet")]
+    public abstract class Pet : Entity
+    {
+        public abstract string Name { get; set; }
+    }
+
+    [TypeDef("dog")]
+    public abstract class Dog : Pet
+    {
+    }
+
     /// <summary>A caller's factory: a row of kind "truck" is a Truck.</summary>
     public class VehicleFactory : IEntityFactory
     {
@@ -114,12 +126,12 @@ namespace ODX.Core.Tests
         internal static readonly string ConnectionString = Environment.GetEnvironmentVariable("ODX_CONNECTION")
             ?? "Host=localhost;Username=postgres;Password=postgres;Database=odx";
 
-        internal static readonly Type[] Model = { typeof(Book), typeof(Author), typeof(Tag), typeof(Sample), typeof(Shape), typeof(Circle), typeof(Square), typeof(Vehicle), typeof(Truck) };
+        internal static readonly Type[] Model = { typeof(Book), typeof(Author), typeof(Tag), typeof(Sample), typeof(Shape), typeof(Circle), typeof(Square), typeof(Vehicle), typeof(Truck), typeof(Pet), typeof(Dog) };
 
         /// <summary>Drops and creates the model's tables, empty.</summary>
         internal static void Reset()
         {
-            Execute(@"DROP TABLE IF EXISTS Book, Author, Tag, AuthorTag, Sample, Square, Shape, Vehicle, Truck;
+            Execute(@"DROP TABLE IF EXISTS Book, Author, Tag, AuthorTag, Sample, Square, Shape, Vehicle, Truck, Pet;
                 CREATE TABLE Author (ID text PRIMARY KEY, Name text, Email text UNIQUE);
                 CREATE TABLE Book (ID text PRIMARY KEY, Title text, AuthorID text REFERENCES Author(ID));
                 CREATE TABLE Tag (ID text PRIMARY KEY, Name text);
@@ -129,7 +141,8 @@ namespace ODX.Core.Tests
                 CREATE TABLE Shape (ID text PRIMARY KEY, TypeDef text, Name text, Radius double precision);
                 CREATE TABLE Square (ID text PRIMARY KEY, Side double precision);
                 CREATE TABLE Vehicle (ID text PRIMARY KEY, Kind text);
-                CREATE TABLE Truck (ID text PRIMARY KEY, Load integer);");
+                CREATE TABLE Truck (ID text PRIMARY KEY, Load integer);
+                CREATE TABLE Pet (ID text PRIMARY KEY, Name text);");
         }
 
         internal static void Execute(string sql)
