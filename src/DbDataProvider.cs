@@ -262,7 +262,8 @@ namespace ODX.Core
 
         /// <summary>
         /// Without a RowVersion column every column's original value is compared; with one, only
-        /// the version is compared and a new version is assigned to the row being saved.
+        /// the version is compared and a new version is assigned to the row being saved, unless it
+        /// is deleted.
         /// </summary>
         private static bool GetConflict(DataRow dbRow, DataRow row)
         {
@@ -282,7 +283,8 @@ namespace ODX.Core
                 {
                     return true;
                 }
-                row["RowVersion"] = Session.CreateID();
+                if (row.RowState != DataRowState.Deleted)
+                    row["RowVersion"] = Session.CreateID();
             }
             return false;
         }

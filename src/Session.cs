@@ -209,6 +209,8 @@ namespace ODX.Core
             if (save != null)
             {
                 this.data.Save(save, saveMode);
+                // The provider may have written to the rows it saved, such as a new RowVersion.
+                this.Schema.Merge(save);
             }
             // This is reached only if data.Save does not throw, so a failed save leaves the
             // changes pending.

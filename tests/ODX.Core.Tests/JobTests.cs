@@ -248,6 +248,29 @@ namespace ODX.Core.Tests
             Assert.Empty(Db.Open().All<Author>().Where(x => x.ID == c.ID));
         }
 
+        [Fact]
+        public void J8_VersionedRows()
+        {
+            Session s = Db.Open();
+            Tag t = s.Create<Tag>();
+            t.Name = "one";
+            s.Save();
+            t.Name = "two";
+            s.Save();
+            t.Name = "three";
+            s.Save();
+
+            Tag other = Reload(t);
+            Assert.Equal("three", other.Name);
+            other.Name = "other";
+            other.Session.Save();
+            t.Name = "mine";
+            Assert.Throws<DBConcurrencyException>(() => s.Save());
+            other.Delete();
+            other.Session.Save();
+            Assert.Empty(Db.Open().All<Tag>());
+        }
+
         [Theory]
         [InlineData(SaveMode.ConcurrentFast, false)]
         [InlineData(SaveMode.Concurent, true)]

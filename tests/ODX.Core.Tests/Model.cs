@@ -37,10 +37,12 @@ namespace ODX.Core.Tests
         protected override void OnDeleted(DataRowChangeEventArgs e) { Events.Add("Deleted"); }
     }
 
+    /// <summary>Has a RowVersion column, so saves compare only the version.</summary>
     [Table("Tag")]
     public abstract class Tag : Entity
     {
         public abstract string Name { get; set; }
+        public abstract string RowVersion { get; set; }
         [LinkTable("AuthorTag")]
         public abstract IEntityList<Author> Authors { get; }
     }
@@ -134,7 +136,7 @@ namespace ODX.Core.Tests
             Execute(@"DROP TABLE IF EXISTS Book, Author, Tag, AuthorTag, Sample, Square, Shape, Vehicle, Truck, Pet;
                 CREATE TABLE Author (ID text PRIMARY KEY, Name text, Email text UNIQUE);
                 CREATE TABLE Book (ID text PRIMARY KEY, Title text, AuthorID text REFERENCES Author(ID));
-                CREATE TABLE Tag (ID text PRIMARY KEY, Name text);
+                CREATE TABLE Tag (ID text PRIMARY KEY, Name text, RowVersion text);
                 CREATE TABLE AuthorTag (ID text PRIMARY KEY, AuthorID text, TagID text);
                 CREATE TABLE Sample (ID text PRIMARY KEY, Text text, Flag boolean, Number integer, Big bigint,
                     Ratio double precision, Price numeric, Stamp timestamp, Key text, Tone integer);
