@@ -469,14 +469,18 @@ namespace ODX.Core
                     else
                     {
                         bool overwriteConcurrentChanges = (saveMode == SaveMode.Complete || saveMode == SaveMode.Overwrite);
-                        foreach (DataTable table in tables)
+                        // Deletes run first, child tables before their parents, so a foreign key
+                        // never points at a deleted row and a new row can reuse a key freed by a
+                        // delete; then per table inserts, then updates.
+                        for (int i = tables.Count - 1; i >= 0; i--)
                         {
-                            // Per table, deletes run before inserts so a new row can reuse a key
-                            // freed by a delete, then updates.
-                            foreach (DataRow row in table.Select(null, null, DataViewRowState.Deleted))
+                            foreach (DataRow row in ((DataTable)tables[i]).Select(null, null, DataViewRowState.Deleted))
                             {
                                 SaveRow(row, trans, conn, overwriteConcurrentChanges);
                             }
+                        }
+                        foreach (DataTable table in tables)
+                        {
                             foreach (DataRow row in table.Select(null, null, DataViewRowState.Added))
                             {
                                 SaveRow(row, trans, conn, overwriteConcurrentChanges);
@@ -517,7 +521,10 @@ namespace ODX.Core
                 {
                     trans = conn.BeginTransaction();
 
-                    foreach (DataTable table in ds.Tables)
+                    // Child tables are emptied before their parents, so a foreign key holds.
+                    ArrayList tables = DataTablesOrderer.Sort(ds);
+                    tables.Reverse();
+                    foreach (DataTable table in tables)
                     {
                         DbCommand command = conn.CreateCommand();
                         command.CommandText = "DELETE FROM " + table.TableName;

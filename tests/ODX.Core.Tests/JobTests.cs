@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Npgsql;
 using ODX.Core;
 using Xunit;
 
@@ -237,6 +238,13 @@ namespace ODX.Core.Tests
             Assert.Equal("Anna", Reload(a).Name);
             Assert.Empty(Db.Open().All<Book>());
 
+            // Deleting an author deletes its book too, which the store's foreign key needs gone first.
+            s.Create<Book>().Author = a;
+            s.Save();
+            a.Delete();
+            s.Save();
+            Assert.Empty(Db.Open().All<Author>());
+
             // Overwrite: deleting a row that another session already removed.
             Author c = NewAuthor(s, "Cid");
             s.Save();
@@ -245,7 +253,7 @@ namespace ODX.Core.Tests
             gone.Session.Save();
             c.Delete();
             s.Save(SaveMode.Overwrite);
-            Assert.Empty(Db.Open().All<Author>().Where(x => x.ID == c.ID));
+            Assert.Empty(Db.Open().All<Author>());
         }
 
         [Fact]
@@ -472,7 +480,13 @@ namespace ODX.Core.Tests
             DataTable found = provider.SelectSql("SELECT * FROM Author WHERE Name <> ? ORDER BY Name", "Author", 1, "Ann").Tables["Author"];
             Assert.Equal(new object[] { "Bob" }, found.Rows.Cast<DataRow>().Select(r => r["Name"]).ToArray());
 
-            provider.ClearDatabase();
+            // A data set that lists Author before Book: the store's foreign key needs Book emptied first.
+            Session parentFirst = new Session();
+            parentFirst.RegisterType(typeof(Author));
+            parentFirst.RegisterType(typeof(Book));
+            parentFirst.RegisterType(typeof(Tag));
+            parentFirst.BuildDataSet();
+            new DbDataProvider(parentFirst.Schema, NpgsqlFactory.Instance, Db.ConnectionString).ClearDatabase();
             Assert.Empty(Db.Open().All<Author>());
             Assert.Empty(Db.Open().All<Book>());
         }
