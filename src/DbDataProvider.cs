@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -12,10 +13,10 @@ namespace ODX.Core
     public class DbDataProvider : MarshalByRefObject, ISqlDataProvider
     {
         /// <summary>
-        /// Placeholder format per connection string, shared by all instances, found once from a
-        /// command builder's INSERT text.
+        /// Placeholder format per connection string, shared by all instances and threads, found
+        /// once from a command builder's INSERT text.
         /// </summary>
-        static Dictionary<string, string> cmdParametersPlaceholders = new Dictionary<string, string>();
+        static ConcurrentDictionary<string, string> cmdParametersPlaceholders = new ConcurrentDictionary<string, string>();
 
         private readonly DbProviderFactory factory;
         private readonly string connStr;

@@ -480,11 +480,18 @@ namespace ODX.Core
 
 		internal void Impersonate(Session tmp, string newID)
 		{
-			// Unlike CreateWrapper, the static wrappingSession is not cleared after this call.
+			// As in CreateWrapper, the static wrappingSession is cleared even if Wrap throws.
 			lock (typeof(Entity))
 			{
-				wrappingSession = tmp;
-				Wrap(newID);
+				try
+				{
+					wrappingSession = tmp;
+					Wrap(newID);
+				}
+				finally
+				{
+					wrappingSession = null;
+				}
 			}
 		}
 	}

@@ -45,8 +45,10 @@ namespace ODX.Core
                 List<string> nullList = new List<string>();
                 foreach (KeyValuePair<string,WeakReference> kvp in ents)
                 {
-                    if (kvp.Value.Target != null)
-                        lst.Add(kvp.Value.Target as Entity);
+                    // The target is read once, so a collection between two reads adds no null.
+                    Entity e = kvp.Value.Target as Entity;
+                    if (e != null)
+                        lst.Add(e);
                     else
                         nullList.Add(kvp.Key);
                 }
