@@ -470,8 +470,8 @@ namespace ODX.Core
                     else
                     {
                         bool overwriteConcurrentChanges = (saveMode == SaveMode.Complete || saveMode == SaveMode.Overwrite);
-                        // Deletes run first, child tables before their parents, so a foreign key
-                        // never points at a deleted row and a new row can reuse a key freed by a
+                        // Deletes run first, child tables before their parents, so stored children
+                        // are gone before their parent and a new row can reuse a key freed by a
                         // delete; then per table inserts, then updates.
                         for (int i = tables.Count - 1; i >= 0; i--)
                         {
