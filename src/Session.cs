@@ -118,8 +118,9 @@ namespace ODX.Core
         /// </summary>
         void dt_RowDeleting(object sender, DataRowChangeEventArgs e)
         {
-            this.deletingIDs[e.Row] = e.Row["ID"].ToString();
-            Entity en = this.FindEntity(e.Row["ID"].ToString());
+            string id = e.Row["ID"].ToString();
+            this.deletingIDs[e.Row] = id;
+            Entity en = this.FindEntity(id);
             if (en != null)
             {
                 en.OnDeleting(e);
