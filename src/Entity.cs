@@ -1,9 +1,6 @@
 using System;
 using System.Collections;
 using System.Data;
-using System.Runtime.Serialization.Formatters;
-using System.Data.SqlClient;
-using System.Reflection.Emit;
 
 
 namespace ODX.Core

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Data.SqlClient;
 using System.Reflection;
 using System.Reflection.Emit;
 
