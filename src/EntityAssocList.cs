@@ -21,7 +21,7 @@ namespace ODX.Core
 
 		private DataRow[] LoadLinks()
 		{
-			Parent.Session.PreloadAssociaton(Parent.ID, p2l, l2ch);
+			Parent.Session.PreloadAssociation(Parent.ID, p2l, l2ch);
 			return Parent.GetRow(p2l.ParentTable.TableName).GetChildRows(p2l);
 		}
 

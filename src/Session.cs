@@ -452,17 +452,17 @@ namespace ODX.Core
             this.loadedRelations[key] = true;
         }
 
-        internal void PreloadAssociaton(string parentID, DataRelation p2l, DataRelation l2ch)
+        internal void PreloadAssociation(string parentID, DataRelation p2l, DataRelation l2ch)
         {
-            string tableFK = p2l.ChildColumns[0].ColumnName;
-            string switchFK = l2ch.ChildColumns[0].ColumnName;
-            string tableName = p2l.ParentTable.TableName;
-            string switchName = l2ch.ParentTable.TableName;
-            string childName = l2ch.ChildTable.TableName;
+            string parentFK = p2l.ChildColumns[0].ColumnName;
+            string childFK = l2ch.ChildColumns[0].ColumnName;
+            string parentTable = p2l.ParentTable.TableName;
+            string childTable = l2ch.ParentTable.TableName;
+            string linkTable = l2ch.ChildTable.TableName;
 
             // The key combines parent, tables and both foreign keys, so different paths between
             // the same tables are cached separately.
-            string key = parentID + tableName + "." + childName + "." + switchName + "." + tableFK + "." + switchFK;
+            string key = parentID + parentTable + "." + linkTable + "." + childTable + "." + parentFK + "." + childFK;
             if (this.loadedRelations.ContainsKey(key))
             {
                 return;
