@@ -87,22 +87,22 @@ namespace ODX.Core
 			this.rows = new RowList(tmpRows);
 
 			// process typeDef
-			Type _type = GetType();
-			string table_name = wrappingSession.Pm.GetTypeTable(_type);
-			string def = Polymorpher.GetTypeDef(_type);
+			Type type = GetType();
+			string typeTable = wrappingSession.Pm.GetTypeTable(type);
+			string def = Polymorpher.GetTypeDef(type);
 
 			// Walks from the concrete type up to the base types, writing the nearest TypeDef key
 			// into any TypeDef column that is still empty.
-			while (table_name != null)
+			while (typeTable != null)
 			{
-				def = Polymorpher.GetTypeDef(_type) ?? def;
+				def = Polymorpher.GetTypeDef(type) ?? def;
 
-				DataRow _row = GetRow(table_name);
-				if (def != null && _row.Table.Columns.Contains("TypeDef") && _row["TypeDef"] is DBNull)
-					_row["TypeDef"] = def;
+				DataRow row = GetRow(typeTable);
+				if (def != null && row.Table.Columns.Contains("TypeDef") && row["TypeDef"] is DBNull)
+					row["TypeDef"] = def;
 
-				_type = _type.BaseType;
-				table_name = wrappingSession.Pm.GetTypeTable(_type);
+				type = type.BaseType;
+				typeTable = wrappingSession.Pm.GetTypeTable(type);
 			}
 
 			// register entity in session
@@ -203,7 +203,7 @@ namespace ODX.Core
 			// Create wrapper
 			Type type = session.Pm.DefineType(row);
 
-			return Entity.CreateWrapper(session, type, ID);
+			return CreateWrapper(session, type, ID);
 		}
 		#endregion constructors
 
@@ -242,8 +242,8 @@ namespace ODX.Core
 
 		protected Entity GetParent(DataRelation dataRelation)
 		{
-			DataRow tmpRow = GetRow(dataRelation.ChildTable.TableName);
-			object id = tmpRow[dataRelation.ChildColumns[0].ColumnName];
+			DataRow row = GetRow(dataRelation.ChildTable.TableName);
+			object id = row[dataRelation.ChildColumns[0].ColumnName];
 
 			// A DBNull foreign key means there is no parent; a parent record that cannot be found
 			// also gives null.
@@ -448,7 +448,7 @@ namespace ODX.Core
 
 		public Entity Clone()
 		{
-			string tmpID = Session.CreateID();
+			string newID = Session.CreateID();
 
 			// Clone every record
 			foreach (DataRow row in rows)
@@ -466,23 +466,23 @@ namespace ODX.Core
 					}
 				}
 
-				newRow["ID"] = tmpID;
+				newRow["ID"] = newID;
 				row.Table.Rows.Add(newRow);
 			}
 
 			// Only rows are added before this call, so CreateWrapper finds no entity for the new
 			// ID and wraps the copied rows.
-			return CreateWrapper(this.Session, GetType(), tmpID);
+			return CreateWrapper(this.Session, GetType(), newID);
 		}
 
-		internal void Impersonate(Session tmp, string newID)
+		internal void Impersonate(Session session, string newID)
 		{
 			// As in CreateWrapper, the static wrappingSession is cleared even if Wrap throws.
 			lock (typeof(Entity))
 			{
 				try
 				{
-					wrappingSession = tmp;
+					wrappingSession = session;
 					Wrap(newID);
 				}
 				finally
