@@ -53,7 +53,7 @@ namespace ODX.Core
 					// Create type definition field for hierarchy's root
 					if (BuilderUtils.IsHierarchyRoot(type))
 					{
-						dt.Columns.Add("TypeDef", typeof(string));
+						dt.Columns.Add(Session.TypeDefField, typeof(string));
 					}
 
 					foreach (PropertyInfo pi in type.GetProperties(

@@ -98,8 +98,8 @@ namespace ODX.Core
 				def = Polymorpher.GetTypeDef(type) ?? def;
 
 				DataRow row = GetRow(typeTable);
-				if (def != null && row.Table.Columns.Contains("TypeDef") && row["TypeDef"] is DBNull)
-					row["TypeDef"] = def;
+				if (def != null && row.Table.Columns.Contains(Session.TypeDefField) && row[Session.TypeDefField] is DBNull)
+					row[Session.TypeDefField] = def;
 
 				type = type.BaseType;
 				typeTable = wrappingSession.Pm.GetTypeTable(type);

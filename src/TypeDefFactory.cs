@@ -20,7 +20,7 @@ namespace ODX.Core
 			// Returns the first registered type for this key that is the table's root type or
 			// derives from it; if none matches, the key differs or no TypeDef column is found, the
 			// result is null.
-			if (typeDefRow != null && typeDefRow["TypeDef"].ToString() == typeDef)
+			if (typeDefRow != null && typeDefRow[Session.TypeDefField].ToString() == typeDef)
 			{
 				Type[] types = session.Pm.GetTypesForTypeDef(typeDef);
 
@@ -42,7 +42,7 @@ namespace ODX.Core
 
 			// Follows the relations that link a table's ID to its parent table's ID, moving up
 			// until it reaches a table with a TypeDef column or no further parent is found.
-			while (!row.Table.Columns.Contains("TypeDef"))
+			while (!row.Table.Columns.Contains(Session.TypeDefField))
 			{
 				bool found = false;
 				foreach (DataRelation relation in row.Table.DataSet.Relations)
@@ -59,7 +59,7 @@ namespace ODX.Core
 				if (!found) { break; }
 			}
 
-			if (row.Table.Columns.Contains("TypeDef"))
+			if (row.Table.Columns.Contains(Session.TypeDefField))
 			{
 				return row;
 			}
