@@ -29,11 +29,11 @@ namespace ODX.Core
 			{
 				// When the root type's base class maps to a table, the two tables are linked one
 				// to one through their shared ID.
-				String tmp = pm.GetTypeTable(pm.GetRootTypeForTable(s).BaseType);
+				String baseTable = pm.GetTypeTable(pm.GetRootTypeForTable(s).BaseType);
 
-				if (tmp != null)
+				if (baseTable != null)
 				{
-					DataTable parent = ret.Tables[tmp];
+					DataTable parent = ret.Tables[baseTable];
 					DataTable child = ret.Tables[s];
 
 					CreateRelation(ret, parent.TableName, child.TableName, "ID");
@@ -44,11 +44,11 @@ namespace ODX.Core
 			#region Add properties
 			foreach (Type type in pm.GetTypes())
 			{
-				String tmp = pm.GetTypeTable(type);
+				String tableName = pm.GetTypeTable(type);
 
-				if (tmp != null)
+				if (tableName != null)
 				{
-					DataTable dt = ret.Tables[tmp];
+					DataTable dt = ret.Tables[tableName];
 
 					// Create type definition field for hierarchy's root
 					if (BuilderUtils.IsHierarchyRoot(type))
@@ -56,8 +56,7 @@ namespace ODX.Core
 						dt.Columns.Add(Session.TypeDefField, typeof(string));
 					}
 
-					foreach (PropertyInfo pi in type.GetProperties(
-						BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+					foreach (PropertyInfo pi in type.GetProperties(BuilderUtils.PropertyFilter))
 					{
 						if (!BuilderUtils.IsAutoProperty(pi)) { continue; }
 
