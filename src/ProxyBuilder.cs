@@ -42,14 +42,14 @@ namespace ODX.Core
 		{
 			// The type GUID in "N" format (32 hex digits, no dashes) keeps each proxy's assembly
 			// and module names unique per entity type.
-			string gstr = type.GUID.ToString("N");
+			string typeGuid = type.GUID.ToString("N");
 
 			AssemblyName name = new AssemblyName();
-			name.Name = "ODXProxy_" + gstr;
+			name.Name = "ODXProxy_" + typeGuid;
 			AssemblyBuilder assembly = AssemblyBuilder.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run);
 
 
-			ModuleBuilder module = assembly.DefineDynamicModule("ProxyMdl" + gstr);
+			ModuleBuilder module = assembly.DefineDynamicModule("ProxyMdl" + typeGuid);
 			TypeBuilder tb = module.DefineType(
 				type.Name + "Proxy",
 				TypeAttributes.Public);
@@ -200,10 +200,10 @@ namespace ODX.Core
 
 		private static void CreateAssocList(TypeBuilder tb, PropertyInfo pi, string p2l, string l2ch)
 		{
-			Type[] c_l2ch = pi.PropertyType.GetGenericArguments();
-			if (c_l2ch.Length == 0) { c_l2ch = new Type[] { typeof(Entity) }; }
+			Type[] elementTypes = pi.PropertyType.GetGenericArguments();
+			if (elementTypes.Length == 0) { elementTypes = new Type[] { typeof(Entity) }; }
 			// A non-generic list property falls back to Entity as the element type.
-			ConstructorInfo cons = typeof(EntityAssocList<>).MakeGenericType(c_l2ch).GetConstructor(
+			ConstructorInfo cons = typeof(EntityAssocList<>).MakeGenericType(elementTypes).GetConstructor(
 				new Type[] { typeof(Entity), typeof(string), typeof(string) });
 
 			MethodBuilder mb = BuildGetProperty(pi, tb);
@@ -222,9 +222,9 @@ namespace ODX.Core
 
 		private static void CreateChildList(TypeBuilder tb, PropertyInfo pi, string relationName)
 		{
-			Type[] c_relationName = pi.PropertyType.GetGenericArguments();
-			if (c_relationName.Length == 0) { c_relationName = new Type[] { typeof(Entity) }; }
-			ConstructorInfo cons = typeof(EntityChildList<>).MakeGenericType(c_relationName).GetConstructor(
+			Type[] elementTypes = pi.PropertyType.GetGenericArguments();
+			if (elementTypes.Length == 0) { elementTypes = new Type[] { typeof(Entity) }; }
+			ConstructorInfo cons = typeof(EntityChildList<>).MakeGenericType(elementTypes).GetConstructor(
 				new Type[] { typeof(Entity), typeof(string) });
 
 			MethodBuilder mb = BuildGetProperty(pi, tb);
