@@ -11,13 +11,13 @@ namespace ODX.Core
 			bool quoted = false;
 			// A single quote toggles the quoted state, so '?' inside a string literal stays as
 			// text.
-			char quota = "'"[0];
+			char quote = '\'';
 
 			int pos = 0;
 			StringBuilder result = new StringBuilder();
 			foreach (char c in source)
 			{
-				if (c == quota) { quoted = !quoted; }
+				if (c == quote) { quoted = !quoted; }
 
 				if (!quoted && c == '?')
 				{
