@@ -57,42 +57,36 @@ namespace ODX.Core
         /// </summary>
         private DataSet LoadFromTable(DbConnection c, DbTransaction t, string sql, string tableName, int count, DataSet dataSet, object[] values)
         {
-            DataSet result = null;
-            FilterParser.Parameter addParameterCallBack = null;
+            DbCommand command = c.CreateCommand();
+            command.Transaction = t;
+            if (values != null && sql != null)
             {
-                DbCommand command = c.CreateCommand();
-                command.Transaction = t;
-                if (values != null && sql != null)
+                sql = FilterParser.Parse(sql, delegate(int n)
                 {
-                    string str = sql;
-                    addParameterCallBack = delegate(int n)
-                    {
-                        string s = GetParameterPlaceholder(c, t, tableName, n);
-                        DbParameter dbp = command.CreateParameter();
-                        dbp.Value = values[n];
-                        dbp.ParameterName = s;
-                        dbp.Direction = ParameterDirection.Input;
-                        command.Parameters.Add(dbp);
-                        return s;
-                    };
-                    sql = FilterParser.Parse(str, addParameterCallBack);
-                }
-                command.CommandText = sql;
-                // Fills the given data set or a fresh schema clone; columns missing from the
-                // schema are ignored rather than added.
-                result = dataSet ?? ds.Clone();
-                DbDataAdapter adapter = factory.CreateDataAdapter();
-                adapter.MissingSchemaAction = System.Data.MissingSchemaAction.Ignore;
-                adapter.SelectCommand = command;
-                // A positive count limits rows fetched; zero or less loads all.
-                if (count > 0)
-                {
-                    adapter.Fill(result, 0, count, tableName);
-                }
-                else
-                {
-                    adapter.Fill(result, tableName);
-                }
+                    string s = GetParameterPlaceholder(c, t, tableName, n);
+                    DbParameter dbp = command.CreateParameter();
+                    dbp.Value = values[n];
+                    dbp.ParameterName = s;
+                    dbp.Direction = ParameterDirection.Input;
+                    command.Parameters.Add(dbp);
+                    return s;
+                });
+            }
+            command.CommandText = sql;
+            // Fills the given data set or a fresh schema clone; columns missing from the
+            // schema are ignored rather than added.
+            DataSet result = dataSet ?? ds.Clone();
+            DbDataAdapter adapter = factory.CreateDataAdapter();
+            adapter.MissingSchemaAction = MissingSchemaAction.Ignore;
+            adapter.SelectCommand = command;
+            // A positive count limits rows fetched; zero or less loads all.
+            if (count > 0)
+            {
+                adapter.Fill(result, 0, count, tableName);
+            }
+            else
+            {
+                adapter.Fill(result, tableName);
             }
 
             // Loaded rows are marked Unchanged so they are not seen as pending inserts.
@@ -115,7 +109,7 @@ namespace ODX.Core
                 command.CommandText = sql + placeHolder;
                 DataSet result = dataSet ?? ds.Clone();
                 DbDataAdapter adapter = factory.CreateDataAdapter();
-                adapter.MissingSchemaAction = System.Data.MissingSchemaAction.Ignore;
+                adapter.MissingSchemaAction = MissingSchemaAction.Ignore;
                 adapter.SelectCommand = command;
                 adapter.Fill(result, tableName);
                 result.AcceptChanges();
@@ -208,14 +202,14 @@ namespace ODX.Core
             DataRow dbRow = TestRow(row, t, c);
             if (!overwriteConcurrentChanges)
             {
-                bool getConflict = false;
+                bool conflict = false;
                 // Conflict when an Added row already exists, or a non-Added row is gone from the
                 // database (the XOR is true exactly when those two disagree).
                 if (row.RowState == DataRowState.Added ^ dbRow == null)
-                    getConflict = true;
+                    conflict = true;
                 else if (dbRow != null)
-                    getConflict = GetConflict(dbRow, row);
-                if (getConflict)
+                    conflict = GetConflict(dbRow, row);
+                if (conflict)
                     throw new DBConcurrencyException("Concurrent access violation", null, new DataRow[] { row });
             }
             if (row.RowState != DataRowState.Deleted)
@@ -418,7 +412,7 @@ namespace ODX.Core
             int i = sql.IndexOf(schemaSeparator);
             if (i < 0)
                 return cmd;
-            int j = i + (schemaSeparator.Length);
+            int j = i + schemaSeparator.Length;
             int blankPos = sql.Substring(0, i).LastIndexOf(' ');
             cmd.CommandText = sql.Substring(0, blankPos + 1) + sql.Substring(j);
             cmd.Transaction = t;
