@@ -16,7 +16,7 @@ namespace ODX.Core
         private Hashtable directInheritors = new Hashtable();
         private Dictionary<string,List<Type>> typesByTable = new Dictionary<string, List<Type>>();
         private Hashtable typesByTypeDef = new Hashtable();
-        private Dictionary<Type,List<string>> tableAttributesStorage = new Dictionary<Type,List<string>>();
+        private Dictionary<Type,List<string>> tablesByType = new Dictionary<Type,List<string>>();
 
         internal string[] GetTables()
         {
@@ -24,7 +24,7 @@ namespace ODX.Core
         }
         internal Type[] GetTypes()
         {
-            return new List<Type>(tableAttributesStorage.Keys).ToArray();
+            return new List<Type>(tablesByType.Keys).ToArray();
         }
 
         private Type CheckChildren(Type type, DataRow row)
@@ -83,8 +83,8 @@ namespace ODX.Core
         /// </summary>
         internal Type DefineType(DataRow row)
         {
-            string tn = row.Table.TableName;
-            Type rootType = GetRootTypeForTable(tn);
+            string tableName = row.Table.TableName;
+            Type rootType = GetRootTypeForTable(tableName);
             Type[] directInheritors = GetDirectInheritors(rootType);
             if (directInheritors.Length == 0)
                 return rootType;
@@ -99,13 +99,13 @@ namespace ODX.Core
         /// Several types can share a table; walking BaseType while it stays in that table's list
         /// finds the topmost one.
         /// </summary>
-        internal Type GetRootTypeForTable(string tn)
+        internal Type GetRootTypeForTable(string tableName)
         {
-            typesByTable.TryGetValue(tn,out List<Type> ct);
-            if (ct == null || ct.Count == 0)
+            typesByTable.TryGetValue(tableName,out List<Type> types);
+            if (types == null || types.Count == 0)
                 return null;
-            Type rootType = ct[0];
-            while (ct.Contains(rootType.BaseType))
+            Type rootType = types[0];
+            while (types.Contains(rootType.BaseType))
                 rootType = rootType.BaseType;
             return rootType;
         }
@@ -182,7 +182,7 @@ namespace ODX.Core
         /// </summary>
         internal string[] GetTypeTables(Type type)
         {
-            tableAttributesStorage.TryGetValue(type, out List<string> lst);
+            tablesByType.TryGetValue(type, out List<string> lst);
             if (lst == null)
             {
                 lst = new List<string>();
@@ -198,7 +198,7 @@ namespace ODX.Core
                     }
                     innerType = innerType.BaseType;
                 }
-                tableAttributesStorage[type] = lst;
+                tablesByType[type] = lst;
             }
             return lst.ToArray();
         }

@@ -25,11 +25,11 @@ namespace ODX.Core
 				Type[] types = session.Pm.GetTypesForTypeDef(typeDef);
 
 				Type baseType = session.Pm.GetRootTypeForTable(row.Table.TableName);
-				foreach (Type tmpType in types)
+				foreach (Type type in types)
 				{
-					if (tmpType == baseType || tmpType.IsSubclassOf(baseType))
+					if (type == baseType || type.IsSubclassOf(baseType))
 					{
-						return tmpType;
+						return type;
 					}
 				}
 			}
