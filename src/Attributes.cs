@@ -49,7 +49,7 @@ namespace ODX.Core
 		/// The factory type must have a public parameterless constructor and implement
 		/// IEntityFactory, or the cast fails when the attribute is constructed.
 		/// </summary>
-		public TypeDefAttribute(System.Type factory)
+		public TypeDefAttribute(Type factory)
 		{
 			this.factory = (IEntityFactory) Activator.CreateInstance(factory);
 		}

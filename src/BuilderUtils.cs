@@ -49,9 +49,9 @@ namespace ODX.Core
 
         internal static string GetRelationName(PropertyInfo pi, Session session)
         {
-            string parentTable = session.Pm.GetTypeTable(pi.ReflectedType);
-            string childFK = BuilderUtils.GetColumnName(pi);
-            return FindRelation(session.Schema, parentTable, childFK);
+            string childTable = session.Pm.GetTypeTable(pi.ReflectedType);
+            string childFK = GetColumnName(pi);
+            return FindRelation(session.Schema, childTable, childFK);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace ODX.Core
                 return false;
             }
 
-            MethodInfo mi = (pi.GetGetMethod(true) ?? pi.GetSetMethod(true));
+            MethodInfo mi = pi.GetGetMethod(true) ?? pi.GetSetMethod(true);
             if (mi == null)
             {
                 return false;
