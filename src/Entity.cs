@@ -56,7 +56,7 @@ namespace ODX.Core
 			}
 
 			#region Get record tables
-			Hashtable tmpRows = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
+			Hashtable tableRows = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
 			// The new-object path also reads wrappingSession, so it fails unless it runs through
 			// CreateWrapper with a null ID.
 			string[] tables = wrappingSession.Pm.GetTypeTables(GetType());
@@ -79,12 +79,12 @@ namespace ODX.Core
 				DataRow row = table.NewRow();
 				row["ID"] = id;
 
-				tmpRows[tableName] = row;
+				tableRows[tableName] = row;
 				table.Rows.Add(row);
 			}
 
 			// fill hashtable
-			this.rows = new RowList(tmpRows);
+			this.rows = new RowList(tableRows);
 
 			// process typeDef
 			Type type = GetType();
@@ -123,7 +123,7 @@ namespace ODX.Core
 
 			#region Get Wrappable Records
 			this.id = entityID;
-			Hashtable tmpRows = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
+			Hashtable tableRows = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
 
 			// Get records from DataTable in DataSet
 			foreach (string table in tables)
@@ -131,11 +131,11 @@ namespace ODX.Core
 				// Whatever FindRecord returns for a missing record is stored as is; no check is
 				// made here.
 				DataRow row = wrappingSession.FindRecord(table, entityID);
-				tmpRows[table] = row;
+				tableRows[table] = row;
 			}
 
 			// fill hashtable
-			this.rows = new RowList(tmpRows);
+			this.rows = new RowList(tableRows);
 
 			// register entity in session
 			wrappingSession.RegisterEntity(this);

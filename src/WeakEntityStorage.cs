@@ -8,13 +8,13 @@ namespace ODX.Core
     /// </summary>
     internal class WeakEntityStorage
     {    
-        Dictionary<string,WeakReference> ents = new Dictionary<string, WeakReference>();
+        Dictionary<string,WeakReference> entities = new Dictionary<string, WeakReference>();
 
         internal Entity this[string ID]
         {
             get
             {
-                if (!ents.TryGetValue(ID,out WeakReference weakRef))
+                if (!entities.TryGetValue(ID,out WeakReference weakRef))
                     return null;
                 if (weakRef == null)
                     return null;
@@ -22,7 +22,7 @@ namespace ODX.Core
                 // does not grow with dead references.
                 if (weakRef.Target != null)
                     return weakRef.Target as Entity;
-                ents.Remove(ID);
+                entities.Remove(ID);
                 return null;
             }
             set
@@ -30,7 +30,7 @@ namespace ODX.Core
                 // Null assignments are ignored, so a null can never be stored under an ID.
                 if (value == null)
                     return;
-                ents[value.ID] = new WeakReference(value,false);
+                entities[value.ID] = new WeakReference(value,false);
             }
         }
         /// <summary>
@@ -42,19 +42,19 @@ namespace ODX.Core
             get
             {
                 List<Entity> lst = new List<Entity>();
-                List<string> nullList = new List<string>();
-                foreach (KeyValuePair<string,WeakReference> kvp in ents)
+                List<string> deadKeys = new List<string>();
+                foreach (KeyValuePair<string,WeakReference> kvp in entities)
                 {
                     // The target is read once, so a collection between two reads adds no null.
                     Entity e = kvp.Value.Target as Entity;
                     if (e != null)
                         lst.Add(e);
                     else
-                        nullList.Add(kvp.Key);
+                        deadKeys.Add(kvp.Key);
                 }
-                foreach (string  s in nullList)
+                foreach (string  s in deadKeys)
                 {
-                    ents.Remove(s);
+                    entities.Remove(s);
                 }
                 return lst.ToArray();
             }
