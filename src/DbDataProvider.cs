@@ -235,10 +235,10 @@ namespace ODX.Core
             
             // A missing stored row is inserted even if the local row is Modified, which re-creates
             // rows removed by others in overwrite modes; a Deleted one has nothing to insert.
-            if (dbRow == null && row.RowState != DataRowState.Deleted)
-                InsertRow(row, t, c);
-            else if (row.RowState == DataRowState.Deleted)
+            if (row.RowState == DataRowState.Deleted)
                 DeleteRow(id, row.Table.TableName, t, c);
+            else if (dbRow == null)
+                InsertRow(row, t, c);
             else
                 UpdateRow(row, t, c);
         }
